@@ -360,6 +360,100 @@ namespace AVRCH341A
         }
     }
 
+    /// <summary>
+    /// CustomPropertyDescriptor
+    /// 
+    /// Describes one CustomProperty to the property grid
+    /// </summary>
+    public class CustomPropertyDescriptor : PropertyDescriptor
+    {
+        // === MEMBERS ===
+
+        // the property described
+        private CustomProperty m_Property;
+
+        // === METHODS ===
+
+        /// <summary>
+        /// New
+        /// 
+        /// Creates a descriptor for the property passed in
+        /// </summary>
+        public CustomPropertyDescriptor(ref CustomProperty myProperty, Attribute[] attrs)
+            : base(myProperty.Name, attrs)
+        {
+            m_Property = myProperty;
+        }
+
+        // === PROPERTIES ===
+
+        public override string Category
+        {
+            get { return m_Property.Category; }
+        }
+
+        public override string Description
+        {
+            get { return m_Property.Description; }
+        }
+
+        public override bool IsReadOnly
+        {
+            get { return m_Property.ReadOnly; }
+        }
+
+        public override bool IsBrowsable
+        {
+            get { return m_Property.Visible; }
+        }
+
+        public override TypeConverter Converter
+        {
+            get { return m_Property.Converter; }
+        }
+
+        public override Type ComponentType
+        {
+            get { return typeof(CustomClass); }
+        }
+
+        public override Type PropertyType
+        {
+            get { return m_Property.Value.GetType(); }
+        }
+
+        // === INTERFACES ===
+
+        public override object GetEditor(Type editorBaseType)
+        {
+            return m_Property.Editor;
+        }
+
+        public override object GetValue(object component)
+        {
+            return m_Property.Value;
+        }
+
+        public override void SetValue(object component, object value)
+        {
+            m_Property.Value = value;
+        }
+
+        public override bool CanResetValue(object component)
+        {
+            return false;
+        }
+
+        public override void ResetValue(object component)
+        {
+        }
+
+        public override bool ShouldSerializeValue(object component)
+        {
+            return false;
+        }
+    }
+
     // === STRUCTURES / CLASSES ===
 
     /// <summary>

@@ -158,7 +158,7 @@ namespace AVRCH341A
 		public string enumname;	/* Name of the variable wich has it's enums */
 		public List<FUSEEnum> fenum;
 		
-		public FUSE(string name, string mask, string text, string enumname)
+		public FUSE(string name, string mask, string text, string enumname = null)
 		{
 			this.name = name;
 			// The mask string is parsed as hexadecimal, so "C0" gives 192.
