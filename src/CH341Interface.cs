@@ -1194,10 +1194,11 @@ namespace AVRCH341A
 		
 				return true;
 			} else {
-				// Hardware SPI path. The stream call works on a copy, so on this path DataBuf
-				// keeps the bytes that were sent and the reply is not written back.
+				// Hardware SPI path. The stream call works on a copy, and the reply is written
+				// back into DataBuf.
 				DataBuf.CopyTo(DataIn,0);
-				return CH341StreamSPI4( index, 0, OutLen, DataIn );
+				if (!CH341StreamSPI4( index, 0, OutLen, DataIn )) return false;
+				DataIn.CopyTo(DataBuf,0); return true;
 			}
 		}
 		#region CH341A Programmer open/close functions

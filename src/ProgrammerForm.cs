@@ -35,6 +35,8 @@ namespace AVRCH341A
 
 			msMain = new MenuStrip();
 			msMain.Name = "msMain";
+			ToolStripMenuItem miChip = AddMenu(msMain.Items, "miChip", "&Chip", null);
+			AddMenu(miChip.DropDownItems, "miChipReadSignature", "Read &signature", delegate { ReadSignature(); });
 
 			tsslStatus = new ToolStripStatusLabel();
 			tsslStatus.Text = "Not connected";
@@ -45,6 +47,18 @@ namespace AVRCH341A
 			Controls.Add(ssStatus);
 			Controls.Add(msMain);
 			MainMenuStrip = msMain;
+		}
+
+		/// <summary>
+		/// Adds a named menu item; a null handler makes a menu that only holds items.
+		/// </summary>
+		ToolStripMenuItem AddMenu(ToolStripItemCollection Items, string szName, string szText, EventHandler Handler)
+		{
+			ToolStripMenuItem mi = new ToolStripMenuItem(szText);
+			mi.Name = szName;
+			if (Handler != null) mi.Click += Handler;
+			Items.Add(mi);
+			return mi;
 		}
 
 		protected override void OnLoad(EventArgs e)
@@ -58,6 +72,28 @@ namespace AVRCH341A
 		{
 			ch341Device.Dispose();
 			base.OnFormClosed(e);
+		}
+
+		void Log(string szText)
+		{
+			rtLog.AppendText(szText + "\n");
+		}
+
+		/// <summary>
+		/// Enters programming mode and logs the three signature bytes.
+		/// </summary>
+		void ReadSignature()
+		{
+			int iStabDelay = 0;
+			byte[] bID = ch341Device.ReadMCUID(ch341Device.IsSPIHISpeedSupport, iStabDelay);
+
+			if (bID != null)
+				Log(String.Format("Signature: {0:X2} {1:X2} {2:X2}", bID[0], bID[1], bID[2]));
+			else if (!ch341Device.IsDeviceOppened)
+				Log("No adapter connected.");
+			else
+				Log("No chip answered.");
+			ch341Device.SpiMCUFree(iStabDelay);
 		}
 
 		/// <summary>

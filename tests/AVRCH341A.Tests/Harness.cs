@@ -31,7 +31,20 @@ namespace AVRCH341A.Tests
 
 		public void Click(string szItem)
 		{
-			((ToolStripMenuItem)Form.msMain.Items.Find(szItem, true)[0]).PerformClick();
+			Find(Form.msMain.Items, szItem).PerformClick();
+		}
+
+		public static ToolStripMenuItem Find(ToolStripItemCollection Items, string szItem)
+		{
+			foreach (ToolStripItem Item in Items)
+			{
+				ToolStripMenuItem mi = Item as ToolStripMenuItem;
+				if (mi == null) continue;
+				if (mi.Name == szItem) return mi;
+				ToolStripMenuItem miFound = Find(mi.DropDownItems, szItem);
+				if (miFound != null) return miFound;
+			}
+			return null;
 		}
 
 		/// <summary>
