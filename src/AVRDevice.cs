@@ -121,6 +121,8 @@ namespace AVRCH341A
 		public AVRDevice()
 		{
 			AllocateDataArrays();			
+			// Left to the file's DEFAULT_SETTINGS; LoadDevice gives FF defaults when there are none.
+			DEFAULTS = null;
 
 			FUSES.Add( new FUSESStack("0") );
 			FUSES.Add( new FUSESStack("1") );

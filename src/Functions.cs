@@ -458,7 +458,7 @@ namespace AVRCH341A
 	/// </summary>
 	public class LOCKBits
 	{
-		public string szText;
+		public string szText = String.Empty;
 		public int iNumBits;	
 		public int iNumMasks;
 	

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace AVRCH341A
@@ -14,6 +17,10 @@ namespace AVRCH341A
 		internal MenuStrip msMain;
 		internal StatusStrip ssStatus;
 		internal ToolStripStatusLabel tsslStatus;
+		internal ComboBox cbPart;
+		// Parts in the picker, in its order, and the one every chip action uses
+		internal List<AVRDevice> lsParts = new List<AVRDevice>();
+		internal AVRDevice avrDevice;
 
 		public ProgrammerForm()
 		{
@@ -21,6 +28,7 @@ namespace AVRCH341A
 			// Registers the plug/unplug notice; the adapter itself is opened on Load.
 			ch341Device = new CH341Interface(this);
 			ch341Device.AssignTextbox(rtLog);
+			LoadBuiltInParts();
 		}
 
 		void InitializeComponent()
@@ -33,8 +41,17 @@ namespace AVRCH341A
 			rtLog.Dock = DockStyle.Fill;
 			rtLog.ReadOnly = true;
 
+			cbPart = new ComboBox();
+			cbPart.Name = "cbPart";
+			cbPart.DropDownStyle = ComboBoxStyle.DropDownList;
+			cbPart.Dock = DockStyle.Top;
+			cbPart.SelectedIndexChanged += delegate { if (cbPart.SelectedIndex >= 0) SetPart(lsParts[cbPart.SelectedIndex]); };
+
 			msMain = new MenuStrip();
 			msMain.Name = "msMain";
+			ToolStripMenuItem miPart = AddMenu(msMain.Items, "miPart", "&Part", null);
+			AddMenu(miPart.DropDownItems, "miPartOpen", "&Open...", delegate { OpenPartDialog(); });
+			AddMenu(miPart.DropDownItems, "miPartSaveAs", "Save &as...", delegate { SavePartDialog(); });
 			ToolStripMenuItem miChip = AddMenu(msMain.Items, "miChip", "&Chip", null);
 			AddMenu(miChip.DropDownItems, "miChipReadSignature", "Read &signature", delegate { ReadSignature(); });
 
@@ -44,6 +61,7 @@ namespace AVRCH341A
 			ssStatus.Items.Add(tsslStatus);
 
 			Controls.Add(rtLog);
+			Controls.Add(cbPart);
 			Controls.Add(ssStatus);
 			Controls.Add(msMain);
 			MainMenuStrip = msMain;
@@ -74,6 +92,84 @@ namespace AVRCH341A
 			base.OnFormClosed(e);
 		}
 
+		/// <summary>
+		/// Fills the picker with the part descriptions embedded under Devices and selects the first.
+		/// </summary>
+		void LoadBuiltInParts()
+		{
+			foreach (string szResource in Assembly.GetExecutingAssembly().GetManifestResourceNames())
+			{
+				if (szResource.StartsWith("AVRCH341A.Devices.") && szResource.EndsWith(".xml"))
+				{
+					AVRDevice Dev = DeviceSettings.LoadDevice(DeviceSettings.GetResourceStream(szResource));
+					lsParts.Add(Dev);
+					cbPart.Items.Add(Dev.szName);
+				}
+			}
+			if (lsParts.Count > 0) cbPart.SelectedIndex = 0;
+		}
+
+		/// <summary>
+		/// Adds a part to the picker and selects it, which makes it the current part.
+		/// </summary>
+		internal void AddPart(AVRDevice Dev)
+		{
+			lsParts.Add(Dev);
+			cbPart.SelectedIndex = cbPart.Items.Add(Dev.szName);
+		}
+
+		void SetPart(AVRDevice Dev)
+		{
+			avrDevice = Dev;
+			Log(String.Format("Part: {0}, flash {1} bytes, EEPROM {2} bytes, fuse-lock mode {3}", Dev.szName, Dev.iFlashSize, Dev.iEEPSize, Dev.ISPInterface.iFuseLockType));
+		}
+
+		void OpenPartDialog()
+		{
+			using (OpenFileDialog dlg = new OpenFileDialog())
+			{
+				dlg.Filter = "Part files (*.xml;*.dev)|*.xml;*.dev|All files (*.*)|*.*";
+				if (dlg.ShowDialog(this) == DialogResult.OK) OpenPart(dlg.FileName);
+			}
+		}
+
+		/// <summary>
+		/// Loads a part description (.xml) or a saved part (.dev) and makes it the current part.
+		/// </summary>
+		internal void OpenPart(string szFileName)
+		{
+			AVRDevice Dev;
+			try
+			{
+				Stream stream = DeviceSettings.GetStream(szFileName);
+				if (Path.GetExtension(szFileName).Equals(".dev", StringComparison.OrdinalIgnoreCase))
+					Dev = DeviceSettings.Load(stream);
+				else
+					using (stream) Dev = DeviceSettings.LoadDevice(stream);
+			}
+			catch (Exception ex)
+			{
+				Log("Cannot open " + szFileName + ": " + ex.Message);
+				return;
+			}
+			if (Dev != null) AddPart(Dev);
+		}
+
+		void SavePartDialog()
+		{
+			using (SaveFileDialog dlg = new SaveFileDialog())
+			{
+				dlg.Filter = "Part files (*.dev)|*.dev";
+				dlg.FileName = avrDevice.szName + ".dev";
+				if (dlg.ShowDialog(this) == DialogResult.OK) SavePart(dlg.FileName);
+			}
+		}
+
+		internal void SavePart(string szFileName)
+		{
+			Log(DeviceSettings.Save(avrDevice, szFileName) ? "Part saved to " + szFileName : "Cannot save the part to " + szFileName);
+		}
+
 		void Log(string szText)
 		{
 			rtLog.AppendText(szText + "\n");
@@ -84,7 +180,7 @@ namespace AVRCH341A
 		/// </summary>
 		void ReadSignature()
 		{
-			int iStabDelay = 0;
+			int iStabDelay = avrDevice.ISPInterface.iStabDelay;
 			byte[] bID = ch341Device.ReadMCUID(ch341Device.IsSPIHISpeedSupport, iStabDelay);
 
 			if (bID != null)
