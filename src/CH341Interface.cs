@@ -617,9 +617,8 @@ namespace AVRCH341A
 				
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
 				
-				// The loop ends as soon as bit 0 of the reply is set. Note that the poll treats a
-				// set bit as the exit condition.
-				if ((DataBuf[3] & 0x01) == 0x01) break;
+				// The loop ends as soon as bit 0 of the reply is clear: a set bit 0 means busy.
+				if ((DataBuf[3] & 0x01) == 0x00) break;
 			}
 			
 			return true;

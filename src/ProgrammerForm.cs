@@ -21,6 +21,9 @@ namespace AVRCH341A
 		// Parts in the picker, in its order, and the one every chip action uses
 		internal List<AVRDevice> lsParts = new List<AVRDevice>();
 		internal AVRDevice avrDevice;
+		// Flash and EEPROM images: loaded from a file or read from the chip; null until then
+		internal List<byte> lbFlash, lbEeprom;
+		internal UAppSettings Settings = new UAppSettings();
 
 		public ProgrammerForm()
 		{
@@ -52,8 +55,11 @@ namespace AVRCH341A
 			ToolStripMenuItem miPart = AddMenu(msMain.Items, "miPart", "&Part", null);
 			AddMenu(miPart.DropDownItems, "miPartOpen", "&Open...", delegate { OpenPartDialog(); });
 			AddMenu(miPart.DropDownItems, "miPartSaveAs", "Save &as...", delegate { SavePartDialog(); });
+			AddMemoryMenu("miFlash", "&Flash", false);
+			AddMemoryMenu("miEeprom", "&EEPROM", true);
 			ToolStripMenuItem miChip = AddMenu(msMain.Items, "miChip", "&Chip", null);
 			AddMenu(miChip.DropDownItems, "miChipReadSignature", "Read &signature", delegate { ReadSignature(); });
+			AddMenu(miChip.DropDownItems, "miChipErase", "&Erase", delegate { ChipSession(EraseChip); });
 
 			tsslStatus = new ToolStripStatusLabel();
 			tsslStatus.Text = "Not connected";
@@ -77,6 +83,16 @@ namespace AVRCH341A
 			if (Handler != null) mi.Click += Handler;
 			Items.Add(mi);
 			return mi;
+		}
+
+		void AddMemoryMenu(string szName, string szText, bool bEeprom)
+		{
+			ToolStripMenuItem mi = AddMenu(msMain.Items, szName, szText, null);
+			AddMenu(mi.DropDownItems, szName + "Load", "&Load HEX...", delegate { LoadHexDialog(bEeprom); });
+			AddMenu(mi.DropDownItems, szName + "Save", "&Save HEX...", delegate { SaveHexDialog(bEeprom); });
+			AddMenu(mi.DropDownItems, szName + "Read", "&Read", delegate { ReadMemory(bEeprom); });
+			AddMenu(mi.DropDownItems, szName + "Write", "&Write", delegate { WriteMemory(bEeprom); });
+			AddMenu(mi.DropDownItems, szName + "Verify", "&Verify", delegate { VerifyMemory(bEeprom); });
 		}
 
 		protected override void OnLoad(EventArgs e)
@@ -190,6 +206,207 @@ namespace AVRCH341A
 			else
 				Log("No chip answered.");
 			ch341Device.SpiMCUFree(iStabDelay);
+		}
+
+		/// <summary>
+		/// Enters programming mode, runs the steps, frees the chip and logs the overall result.
+		/// </summary>
+		internal bool ChipSession(Func<bool> Steps)
+		{
+			bool bSuc = ch341Device.InitiateMCUAccess(ch341Device.IsSPIHISpeedSupport, avrDevice.ISPInterface.iStabDelay, false);
+			if (!bSuc)
+				Log(ch341Device.IsDeviceOppened ? "No chip answered." : "No adapter connected.");
+			else
+				bSuc = Steps();
+			ch341Device.SpiMCUFree(avrDevice.ISPInterface.iStabDelay);
+			Log(bSuc ? "Done." : "Failed.");
+			return bSuc;
+		}
+
+		/// <summary>
+		/// One numbered step of the device log.
+		/// </summary>
+		bool RunStep(string szStep, Func<bool> Step)
+		{
+			ch341Device.ReportLog(szStep + "...");
+			bool bSuc = Step();
+			ch341Device.ReportProcessState(bSuc);
+			return bSuc;
+		}
+
+		bool EraseChip()
+		{
+			return RunStep("Chip erase", () => ch341Device.SpiERASECMD(avrDevice.ISPInterface.iEraseDelay));
+		}
+
+		string MemoryName(bool bEeprom)
+		{
+			return bEeprom ? "EEPROM" : "FLASH";
+		}
+
+		List<byte> MemoryImage(bool bEeprom)
+		{
+			return bEeprom ? lbEeprom : lbFlash;
+		}
+
+		/// <summary>
+		/// False, with a log line, where the part has no EEPROM or no image is loaded.
+		/// </summary>
+		bool HasMemory(bool bEeprom, bool bNeedImage)
+		{
+			if (bEeprom && avrDevice.iEEPSize <= 0) { Log("The part has no EEPROM."); return false; }
+			if (bNeedImage && MemoryImage(bEeprom) == null) { Log("No " + MemoryName(bEeprom) + " image loaded."); return false; }
+			return true;
+		}
+
+		bool ReadChip(bool bEeprom, byte[] bData)
+		{
+			if (bEeprom) return ch341Device.ReadEEPBytes(bData, 0, 0, (uint)bData.Length, ch341Device.IsSPIHISpeedSupport);
+			return ch341Device.ReadFLASHBytes(bData, 0, 0, (uint)bData.Length / 2, ch341Device.IsSPIHISpeedSupport);
+		}
+
+		/// <summary>
+		/// Flash goes page by page where the part has a page size, else byte by byte.
+		/// </summary>
+		bool WriteChip(bool bEeprom, List<byte> lbImage)
+		{
+			PROGRAMMING isp = avrDevice.ISPInterface;
+			bool bSpi = ch341Device.IsSPIHISpeedSupport;
+
+			if (bEeprom) return ch341Device.WriteEEP(lbImage, 0, 0, (uint)lbImage.Count, isp.iEEPDelay, bSpi);
+			if (isp.iFlashPageSize <= 0) return ch341Device.WriteFLASH(lbImage, 0, 0, (uint)(lbImage.Count + 1) / 2, isp.iFLASHDelay, bSpi);
+
+			uint uiPageWords = (uint)isp.iFlashPageSize / 2;
+			for (uint uiOffset = 0; uiOffset < lbImage.Count; uiOffset += uiPageWords * 2)
+			{
+				if (!ch341Device.LoadFLASHPage(lbImage, uiOffset, uiPageWords, bSpi)) return false;
+				if (!ch341Device.WriteFLASHPage(uiOffset / 2, isp.iFLASHDelay, bSpi)) return false;
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Reads the image's length back and logs the first differing address.
+		/// </summary>
+		bool VerifyChip(bool bEeprom)
+		{
+			List<byte> lbImage = MemoryImage(bEeprom);
+			byte[] bRead = new byte[(lbImage.Count + 1) & ~1];
+
+			if (!RunStep("Verify " + MemoryName(bEeprom), () => ReadChip(bEeprom, bRead))) return false;
+			for (int i = 0; i < lbImage.Count; i++)
+			{
+				if (bRead[i] != lbImage[i])
+				{
+					Log(String.Format("{0} differs at 0x{1:X4}: chip {2:X2}, image {3:X2}", MemoryName(bEeprom), i, bRead[i], lbImage[i]));
+					return false;
+				}
+			}
+			Log(MemoryName(bEeprom) + " verified, " + lbImage.Count + " bytes.");
+			return true;
+		}
+
+		bool WriteChipStep(bool bEeprom)
+		{
+			return RunStep("Write " + MemoryName(bEeprom), () => WriteChip(bEeprom, MemoryImage(bEeprom)));
+		}
+
+		void WriteMemory(bool bEeprom)
+		{
+			if (HasMemory(bEeprom, true)) ChipSession(() => WriteChipStep(bEeprom));
+		}
+
+		void VerifyMemory(bool bEeprom)
+		{
+			if (HasMemory(bEeprom, true)) ChipSession(() => VerifyChip(bEeprom));
+		}
+
+		void ReadMemory(bool bEeprom)
+		{
+			if (!HasMemory(bEeprom, false)) return;
+			byte[] bRead = new byte[bEeprom ? avrDevice.iEEPSize : avrDevice.iFlashSize];
+			if (!ChipSession(() => RunStep("Read " + MemoryName(bEeprom), () => ReadChip(bEeprom, bRead)))) return;
+			if (bEeprom) lbEeprom = new List<byte>(bRead); else lbFlash = new List<byte>(bRead);
+		}
+
+		void LoadHexDialog(bool bEeprom)
+		{
+			using (OpenFileDialog dlg = new OpenFileDialog())
+			{
+				dlg.Filter = "Intel HEX (*.hex)|*.hex|All files (*.*)|*.*";
+				dlg.InitialDirectory = bEeprom ? Settings.EepromFilePathLoad : Settings.FlashFilePathLoad;
+				dlg.FileName = bEeprom ? Settings.EepromFileNameLoad : Settings.FlashFileNameLoad;
+				if (dlg.ShowDialog(this) == DialogResult.OK) LoadHex(bEeprom, dlg.FileName);
+			}
+		}
+
+		/// <summary>
+		/// Loads an Intel HEX file as the flash or EEPROM image and keeps its folder and name.
+		/// </summary>
+		internal bool LoadHex(bool bEeprom, string szFileName)
+		{
+			List<byte> lbImage;
+			try
+			{
+				lbImage = IntelHex.Read(szFileName);
+			}
+			catch (Exception ex)
+			{
+				if (!(ex is IntelHexException || ex is IOException || ex is UnauthorizedAccessException)) throw;
+				Log("Cannot load " + szFileName + ": " + ex.Message);
+				return false;
+			}
+			if (bEeprom)
+			{
+				lbEeprom = lbImage;
+				Settings.EepromFilePathLoad = Path.GetDirectoryName(Path.GetFullPath(szFileName));
+				Settings.EepromFileNameLoad = Path.GetFileName(szFileName);
+			}
+			else
+			{
+				lbFlash = lbImage;
+				Settings.FlashFilePathLoad = Path.GetDirectoryName(Path.GetFullPath(szFileName));
+				Settings.FlashFileNameLoad = Path.GetFileName(szFileName);
+			}
+			Log(String.Format("{0} image loaded from {1}, {2} bytes.", MemoryName(bEeprom), szFileName, lbImage.Count));
+			return true;
+		}
+
+		void SaveHexDialog(bool bEeprom)
+		{
+			if (!HasMemory(bEeprom, true)) return;
+			using (SaveFileDialog dlg = new SaveFileDialog())
+			{
+				dlg.Filter = "Intel HEX (*.hex)|*.hex|All files (*.*)|*.*";
+				dlg.InitialDirectory = bEeprom ? Settings.EepromFilePathSave : Settings.FlashFilePathSave;
+				dlg.FileName = bEeprom ? Settings.EepromFileNameSave : Settings.FlashFileNameSave;
+				if (dlg.ShowDialog(this) == DialogResult.OK) SaveHex(bEeprom, dlg.FileName);
+			}
+		}
+
+		internal void SaveHex(bool bEeprom, string szFileName)
+		{
+			try
+			{
+				IntelHex.Write(szFileName, MemoryImage(bEeprom));
+			}
+			catch (Exception ex)
+			{
+				if (!(ex is IOException || ex is UnauthorizedAccessException)) throw;
+				Log("Cannot save " + szFileName + ": " + ex.Message);
+				return;
+			}
+			if (bEeprom)
+			{
+				Settings.EepromFilePathSave = Path.GetDirectoryName(Path.GetFullPath(szFileName));
+				Settings.EepromFileNameSave = Path.GetFileName(szFileName);
+			}
+			else
+			{
+				Settings.FlashFilePathSave = Path.GetDirectoryName(Path.GetFullPath(szFileName));
+				Settings.FlashFileNameSave = Path.GetFileName(szFileName);
+			}
+			Log(MemoryName(bEeprom) + " image saved to " + szFileName);
 		}
 
 		/// <summary>
