@@ -169,12 +169,12 @@ namespace AVRCH341A
                     if (sValue.Equals(sStandartValues[0], StringComparison.OrdinalIgnoreCase))
                     {
                         bValue |= fValue.mask;
-                        return (byte)fValue.mask;
+                        return bValue;
                     }
                     else if (sValue.Equals(sStandartValues[1], StringComparison.OrdinalIgnoreCase))
                     {
                         bValue &= (byte)~fValue.mask;
-                        return (byte)0;
+                        return bValue;
                     }
                 }
                 // An unmatched name leaves the stored byte unchanged and returns it.

@@ -18,6 +18,7 @@ namespace AVRCH341A
 		internal StatusStrip ssStatus;
 		internal ToolStripStatusLabel tsslStatus;
 		internal ComboBox cbPart;
+		internal PropertyGrid pgFuses;
 		// Parts in the picker, in its order, and the one every chip action uses
 		internal List<AVRDevice> lsParts = new List<AVRDevice>();
 		internal AVRDevice avrDevice;
@@ -57,6 +58,8 @@ namespace AVRCH341A
 			AddMenu(miPart.DropDownItems, "miPartSaveAs", "Save &as...", delegate { SavePartDialog(); });
 			AddMemoryMenu("miFlash", "&Flash", false);
 			AddMemoryMenu("miEeprom", "&EEPROM", true);
+			AddFuseMenu("miFuses", "F&uses", false);
+			AddFuseMenu("miLock", "&Lock", true);
 			ToolStripMenuItem miChip = AddMenu(msMain.Items, "miChip", "&Chip", null);
 			AddMenu(miChip.DropDownItems, "miChipReadSignature", "Read &signature", delegate { ReadSignature(); });
 			AddMenu(miChip.DropDownItems, "miChipErase", "&Erase", delegate { ChipSession(EraseChip); });
@@ -66,7 +69,14 @@ namespace AVRCH341A
 			ssStatus = new StatusStrip();
 			ssStatus.Items.Add(tsslStatus);
 
+			pgFuses = new PropertyGrid();
+			pgFuses.Name = "pgFuses";
+			pgFuses.Dock = DockStyle.Right;
+			pgFuses.Width = 320;
+			pgFuses.ToolbarVisible = false;
+
 			Controls.Add(rtLog);
+			Controls.Add(pgFuses);
 			Controls.Add(cbPart);
 			Controls.Add(ssStatus);
 			Controls.Add(msMain);
@@ -93,6 +103,14 @@ namespace AVRCH341A
 			AddMenu(mi.DropDownItems, szName + "Read", "&Read", delegate { ReadMemory(bEeprom); });
 			AddMenu(mi.DropDownItems, szName + "Write", "&Write", delegate { WriteMemory(bEeprom); });
 			AddMenu(mi.DropDownItems, szName + "Verify", "&Verify", delegate { VerifyMemory(bEeprom); });
+		}
+
+		void AddFuseMenu(string szName, string szText, bool bLock)
+		{
+			ToolStripMenuItem mi = AddMenu(msMain.Items, szName, szText, null);
+			AddMenu(mi.DropDownItems, szName + "Read", "&Read", delegate { ReadFuseLock(bLock); });
+			AddMenu(mi.DropDownItems, szName + "Write", "&Write", delegate { WriteFuseLock(bLock); });
+			AddMenu(mi.DropDownItems, szName + "Verify", "&Verify", delegate { VerifyFuseLock(bLock); });
 		}
 
 		protected override void OnLoad(EventArgs e)
@@ -137,7 +155,25 @@ namespace AVRCH341A
 		void SetPart(AVRDevice Dev)
 		{
 			avrDevice = Dev;
+			BuildFuseEditor();
 			Log(String.Format("Part: {0}, flash {1} bytes, EEPROM {2} bytes, fuse-lock mode {3}", Dev.szName, Dev.iFlashSize, Dev.iEEPSize, Dev.ISPInterface.iFuseLockType));
+		}
+
+		/// <summary>
+		/// One editor line per field of each fuse byte present and of the lock byte, each working
+		/// on its byte of the part's DEFAULTS.
+		/// </summary>
+		void BuildFuseEditor()
+		{
+			CustomClass ccFuses = new CustomClass();
+			for (int iPos = 0; iPos < avrDevice.FUSES.Count; iPos++)
+			{
+				foreach (FUSE F in avrDevice.FUSES[iPos].sFuses)
+					ccFuses.Add(new CustomProperty(F.name, avrDevice.FUSES[iPos].szName, F.text, new PacketValue(avrDevice.DEFAULTS, iPos), false, true, null, new FuseByteTypeConverter(ref avrDevice.DEFAULTS, (byte)iPos, F)));
+			}
+			foreach (FUSE F in avrDevice.FLOCKBITS)
+				ccFuses.Add(new CustomProperty(F.name, "LOCKBIT", F.text, new PacketValue(avrDevice.DEFAULTS, 7), false, true, null, new FuseByteTypeConverter(ref avrDevice.DEFAULTS, 7, F)));
+			pgFuses.SelectedObject = ccFuses;
 		}
 
 		void OpenPartDialog()
@@ -237,6 +273,90 @@ namespace AVRCH341A
 		bool EraseChip()
 		{
 			return RunStep("Chip erase", () => ch341Device.SpiERASECMD(avrDevice.ISPInterface.iEraseDelay));
+		}
+
+		/// <summary>
+		/// The positions in FuseLock of the fuse bytes present, or 7 for the lock byte.
+		/// </summary>
+		List<int> FuseLockPositions(bool bLock)
+		{
+			List<int> liPos = new List<int>();
+			if (bLock)
+			{
+				if (avrDevice.IsLockBytePresent()) liPos.Add(7);
+			}
+			else
+			{
+				for (int iPos = 0; iPos < avrDevice.FUSES.Count; iPos++)
+					if (avrDevice.IsFuseBytePresent(iPos)) liPos.Add(iPos);
+			}
+			if (liPos.Count == 0) Log(bLock ? "The part has no lock bits." : "The part has no fuses.");
+			return liPos;
+		}
+
+		string FuseLockName(int iPos)
+		{
+			return iPos == 7 ? "LOCKBIT" : avrDevice.FUSES[iPos].szName;
+		}
+
+		/// <summary>
+		/// Reads the fuse or lock bytes into bFuseLock; the fuses also log the calibration byte.
+		/// </summary>
+		bool ReadFuseLockBytes(bool bLock, byte[] bFuseLock)
+		{
+			int iMode = avrDevice.ISPInterface.iFuseLockType;
+			foreach (int iPos in FuseLockPositions(bLock))
+			{
+				if (!ch341Device.ReadFUSELOCKBits(ref bFuseLock[iPos], iMode, iPos)) return false;
+				Log(String.Format("{0}: {1:X2}", FuseLockName(iPos), bFuseLock[iPos]));
+			}
+			byte bCalibration = 0;
+			if (!bLock && ch341Device.ReadCalibration(ref bCalibration, iMode))
+				Log(String.Format("Calibration byte: {0:X2}", bCalibration));
+			return true;
+		}
+
+		/// <summary>
+		/// Writes the editor's bytes with the bits outside the part's fields set to 1.
+		/// </summary>
+		bool WriteFuseLockBytes(bool bLock)
+		{
+			int iMode = avrDevice.ISPInterface.iFuseLockType;
+			foreach (int iPos in FuseLockPositions(bLock))
+			{
+				byte bMask = bLock ? avrDevice.GetLockMask() : avrDevice.GetFusesMask(iPos);
+				if (!ch341Device.WriteFUSELOCKBits((byte)(avrDevice.DEFAULTS.FuseLock[iPos] | ~bMask), iMode, iPos)) return false;
+			}
+			return true;
+		}
+
+		bool VerifyFuseLockBytes(bool bLock)
+		{
+			byte[] bRead = new byte[8];
+			if (!ReadFuseLockBytes(bLock, bRead)) return false;
+			bool bEqual = bLock ? avrDevice.IsLockEqual(bRead[7]) : avrDevice.IsFusesEqual(bRead);
+			Log((bLock ? "Lock bits " : "Fuses ") + (bEqual ? "verified." : "differ from the editor."));
+			return bEqual;
+		}
+
+		void ReadFuseLock(bool bLock)
+		{
+			if (FuseLockPositions(bLock).Count == 0) return;
+			ChipSession(() => ReadFuseLockBytes(bLock, avrDevice.DEFAULTS.FuseLock));
+			pgFuses.Refresh();
+		}
+
+		void WriteFuseLock(bool bLock)
+		{
+			if (FuseLockPositions(bLock).Count == 0) return;
+			if (!bLock && !avrDevice.CheckFusesWarning()) { Log("Fuse write cancelled."); return; }
+			ChipSession(() => WriteFuseLockBytes(bLock));
+		}
+
+		void VerifyFuseLock(bool bLock)
+		{
+			if (FuseLockPositions(bLock).Count == 0) return;
+			ChipSession(() => VerifyFuseLockBytes(bLock));
 		}
 
 		string MemoryName(bool bEeprom)

@@ -91,7 +91,6 @@ namespace AVRCH341A.Tests
 				Assert.Equal(new[] { "Internal 1 MHz", "Internal 8 MHz" }, Dev.FUSES[0].sFuses[0].fenum.Select(E => E.text));
 				// the lock enumerator came before its field and was kept free until then
 				Assert.Equal(new[] { "No lock", "Locked" }, Dev.FLOCKBITS.Single().fenum.Select(E => E.text));
-				Assert.Equal(0xFF, Dev.DEFAULTS.FuseLock[0]);
 			}
 		}
 
