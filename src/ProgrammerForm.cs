@@ -63,6 +63,18 @@ namespace AVRCH341A
 			ToolStripMenuItem miChip = AddMenu(msMain.Items, "miChip", "&Chip", null);
 			AddMenu(miChip.DropDownItems, "miChipReadSignature", "Read &signature", delegate { ReadSignature(); });
 			AddMenu(miChip.DropDownItems, "miChipErase", "&Erase", delegate { ChipSession(EraseChip); });
+			AddMenu(miChip.DropDownItems, "miChipExecute", "E&xecute", delegate { ChipSession(ExecuteSteps); });
+			ToolStripMenuItem miOptions = AddMenu(msMain.Items, "miOptions", "&Options", null);
+			AddOption(miOptions, "bChipErase", "Execute: chip erase");
+			AddOption(miOptions, "bFlashProgramm", "Execute: program flash");
+			AddOption(miOptions, "bFlashVerify", "Execute: verify flash");
+			AddOption(miOptions, "bEepromProgramm", "Execute: program EEPROM");
+			AddOption(miOptions, "bEepromVerify", "Execute: verify EEPROM");
+			AddOption(miOptions, "bFuseProgramm", "Execute: program fuses");
+			AddOption(miOptions, "bFuseVerify", "Execute: verify fuses");
+			AddOption(miOptions, "bLockProgramm", "Execute: program lock bits");
+			AddOption(miOptions, "bLockVerify", "Execute: verify lock bits");
+			AddOption(miOptions, "bReloadData", "Reload the data files before Execute");
 
 			tsslStatus = new ToolStripStatusLabel();
 			tsslStatus.Text = "Not connected";
@@ -105,6 +117,18 @@ namespace AVRCH341A
 			AddMenu(mi.DropDownItems, szName + "Verify", "&Verify", delegate { VerifyMemory(bEeprom); });
 		}
 
+		/// <summary>
+		/// A check item bound to a bool member of the settings.
+		/// </summary>
+		void AddOption(ToolStripMenuItem miOptions, string szMember, string szText)
+		{
+			PropertyInfo piMember = typeof(UAppSettings).GetProperty(szMember);
+			ToolStripMenuItem mi = AddMenu(miOptions.DropDownItems, "miOption" + szMember.Substring(1), szText, null);
+			mi.CheckOnClick = true;
+			mi.Checked = (bool)piMember.GetValue(Settings, null);
+			mi.CheckedChanged += delegate { piMember.SetValue(Settings, mi.Checked, null); };
+		}
+
 		void AddFuseMenu(string szName, string szText, bool bLock)
 		{
 			ToolStripMenuItem mi = AddMenu(msMain.Items, szName, szText, null);
@@ -123,6 +147,7 @@ namespace AVRCH341A
 		protected override void OnFormClosed(FormClosedEventArgs e)
 		{
 			ch341Device.Dispose();
+			Settings.Save();
 			base.OnFormClosed(e);
 		}
 
@@ -357,6 +382,34 @@ namespace AVRCH341A
 		{
 			if (FuseLockPositions(bLock).Count == 0) return;
 			ChipSession(() => VerifyFuseLockBytes(bLock));
+		}
+
+		/// <summary>
+		/// Reloads the flash and EEPROM files last loaded, named by the settings.
+		/// </summary>
+		bool ReloadData()
+		{
+			if (!String.IsNullOrEmpty(Settings.FlashFileNameLoad) && !LoadHex(false, Path.Combine(Settings.FlashFilePathLoad, Settings.FlashFileNameLoad))) return false;
+			if (!String.IsNullOrEmpty(Settings.EepromFileNameLoad) && !LoadHex(true, Path.Combine(Settings.EepromFilePathLoad, Settings.EepromFileNameLoad))) return false;
+			return true;
+		}
+
+		/// <summary>
+		/// Execute: the steps chosen in the options, in order, up to the first that fails.
+		/// </summary>
+		bool ExecuteSteps()
+		{
+			if (Settings.bReloadData && !ReloadData()) return false;
+			if (Settings.bChipErase && !EraseChip()) return false;
+			if (Settings.bFlashProgramm && !(HasMemory(false, true) && WriteChipStep(false))) return false;
+			if (Settings.bFlashVerify && !(HasMemory(false, true) && VerifyChip(false))) return false;
+			if (Settings.bEepromProgramm && !(HasMemory(true, true) && WriteChipStep(true))) return false;
+			if (Settings.bEepromVerify && !(HasMemory(true, true) && VerifyChip(true))) return false;
+			if (Settings.bFuseProgramm && !(FuseLockPositions(false).Count > 0 && avrDevice.CheckFusesWarning() && WriteFuseLockBytes(false))) return false;
+			if (Settings.bFuseVerify && !(FuseLockPositions(false).Count > 0 && VerifyFuseLockBytes(false))) return false;
+			if (Settings.bLockProgramm && !(FuseLockPositions(true).Count > 0 && WriteFuseLockBytes(true))) return false;
+			if (Settings.bLockVerify && !(FuseLockPositions(true).Count > 0 && VerifyFuseLockBytes(true))) return false;
+			return true;
 		}
 
 		string MemoryName(bool bEeprom)
