@@ -22,16 +22,11 @@ namespace AVRCH341A.Tests
 			Settings.EepromFileNameLoad = "";
 		}
 
-		static List<byte> Pattern(int iLength, int iSeed)
-		{
-			return Enumerable.Range(0, iLength).Select(i => (byte)(i * 3 + iSeed)).ToList();
-		}
-
 		[Fact]
 		public void ExecuteErasesProgramsAndVerifiesFlashInOneRun()
 		{
 			string szFile = Harness.TempFile("flash.hex");
-			IntelHex.Write(szFile, Pattern(200, 11));
+			IntelHex.Write(szFile, Harness.Pattern(200, 11));
 			using (Harness h = new Harness("avr", "30"))
 			{
 				Choose(h, true, true, true, false, false);
@@ -51,17 +46,17 @@ namespace AVRCH341A.Tests
 		public void ExecuteWithReloadWritesTheFileAsItIsNow()
 		{
 			string szFile = Harness.TempFile("flash.hex");
-			IntelHex.Write(szFile, Pattern(64, 1));
+			IntelHex.Write(szFile, Harness.Pattern(64, 1));
 			using (Harness h = new Harness("avr", "30"))
 			{
 				Choose(h, true, true, true, false, true);
 				Assert.True(h.Form.LoadHex(false, szFile));
-				IntelHex.Write(szFile, Pattern(64, 2));
+				IntelHex.Write(szFile, Harness.Pattern(64, 2));
 				h.Click("miChipExecute");
 
 				Assert.EndsWith("Done.\n", h.Log);
 				h.Click("miFlashRead");
-				Assert.Equal(Pattern(64, 2), h.Form.lbFlash.Take(64));
+				Assert.Equal(Harness.Pattern(64, 2), h.Form.lbFlash.Take(64));
 			}
 			File.Delete(szFile);
 		}
@@ -72,8 +67,8 @@ namespace AVRCH341A.Tests
 			using (Harness h = new Harness("avr", "30"))
 			{
 				Choose(h, true, false, true, true, false);
-				h.Form.lbFlash = Pattern(16, 4);
-				h.Form.lbEeprom = Pattern(4, 4);
+				h.Form.lbFlash = Harness.Pattern(16, 4);
+				h.Form.lbEeprom = Harness.Pattern(4, 4);
 				h.Click("miChipExecute");
 
 				Assert.Contains("FLASH differs at 0x0000", h.Log);

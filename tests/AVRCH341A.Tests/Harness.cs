@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -59,6 +61,14 @@ namespace AVRCH341A.Tests
 				Thread.Sleep(20);
 			}
 			return bCondition();
+		}
+
+		/// <summary>
+		/// Test data: iLength bytes that differ for each seed.
+		/// </summary>
+		public static List<byte> Pattern(int iLength, int iSeed)
+		{
+			return Enumerable.Range(0, iLength).Select(i => (byte)(i * 7 + iSeed)).ToList();
 		}
 
 		public static string TempFile(string szName)

@@ -9,11 +9,6 @@ namespace AVRCH341A.Tests
 {
 	public class MemoryTests
 	{
-		static List<byte> Pattern(int iLength, int iSeed)
-		{
-			return Enumerable.Range(0, iLength).Select(i => (byte)(i * 7 + iSeed)).ToList();
-		}
-
 		static void LoadImage(Harness h, bool bEeprom, List<byte> lbImage)
 		{
 			string szFile = Harness.TempFile("image.hex");
@@ -66,7 +61,7 @@ namespace AVRCH341A.Tests
 		{
 			using (Harness h = new Harness("avr", "30"))
 			{
-				List<byte> lbImage = Pattern(300, 1);
+				List<byte> lbImage = Harness.Pattern(300, 1);
 				LoadImage(h, false, lbImage);
 				h.Click("miChipErase");
 				h.Click("miFlashWrite");
@@ -92,7 +87,7 @@ namespace AVRCH341A.Tests
 			using (Harness h = new Harness("at89", "20"))
 			{
 				h.Form.cbPart.SelectedIndex = 1;
-				List<byte> lbImage = Pattern(40, 3);
+				List<byte> lbImage = Harness.Pattern(40, 3);
 				lbImage[10] = 0xFF;
 				LoadImage(h, false, lbImage);
 				h.Click("miChipErase");
@@ -112,7 +107,7 @@ namespace AVRCH341A.Tests
 		{
 			using (Harness h = new Harness("avr", "30"))
 			{
-				List<byte> lbImage = Pattern(8, 5);
+				List<byte> lbImage = Harness.Pattern(8, 5);
 				LoadImage(h, true, lbImage);
 				h.Click("miEepromWrite");
 				h.Click("miEepromVerify");
@@ -128,7 +123,7 @@ namespace AVRCH341A.Tests
 		{
 			using (Harness h = new Harness("avr", "30"))
 			{
-				LoadImage(h, false, Pattern(16, 9));
+				LoadImage(h, false, Harness.Pattern(16, 9));
 				h.Click("miFlashWrite");
 				h.Form.lbFlash[5] ^= 0xFF;
 				h.Click("miFlashVerify");
