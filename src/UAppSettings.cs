@@ -15,9 +15,9 @@ namespace AVRCH341A
         {
             if (InPath == null || !Directory.Exists(InPath))
             {
-                // CodeBase is a URI, so Uri.LocalPath turns it back into an ordinary file system
-                // path.
-                return new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase)).LocalPath;
+                // CodeBase is a URI, so Uri.LocalPath first turns it into an ordinary file system
+                // path, whose folder is then taken.
+                return Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
             }
             else
             {

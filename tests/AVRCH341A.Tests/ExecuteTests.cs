@@ -62,6 +62,24 @@ namespace AVRCH341A.Tests
 		}
 
 		[Fact]
+		public void ExecuteWithReloadFailsWhenTheFolderIsGone()
+		{
+			using (Harness h = new Harness("avr", "30"))
+			{
+				Choose(h, true, true, true, false, true);
+				string szFolder = Harness.TempFile("gone");
+				h.Form.Settings.FlashFilePathLoad = szFolder;
+				h.Form.Settings.FlashFileNameLoad = Path.GetFileName(szFolder) + ".hex";
+				h.Click("miChipExecute");
+
+				Assert.Contains("Cannot load ", h.Log);
+				Assert.DoesNotContain("Chip erase", h.Log);
+				Assert.EndsWith("Failed.\n", h.Log);
+				h.Form.Settings.FlashFileNameLoad = "";
+			}
+		}
+
+		[Fact]
 		public void ExecuteStopsAtTheFirstFailingStep()
 		{
 			using (Harness h = new Harness("avr", "30"))
