@@ -56,10 +56,11 @@ namespace AVRCH341A
             }
             else
             {
-                // Order matters: index 0 is shown when any mask bit is set, index 1 when none is.
+                // Order matters: index 0 is shown when any mask bit is set, index 1 when none is;
+                // a set fuse or lock bit is unprogrammed, a cleared one programmed.
                 sStandartValues = new string[2];
-                sStandartValues[0] = "Programmed";
-                sStandartValues[1] = "Unprogrammed";
+                sStandartValues[0] = "Unprogrammed";
+                sStandartValues[1] = "Programmed";
             }
           
           

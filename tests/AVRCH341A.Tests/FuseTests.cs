@@ -40,10 +40,12 @@ namespace AVRCH341A.Tests
 				Assert.Equal(0xFD, bFuseLock[2]);
 				Assert.Equal("Brown-out at 2.7 V", FieldText(h, "BODLEVEL"));
 
-				SetField(h, "EESAVE", "Unprogrammed");
+				Assert.Equal("Programmed", FieldText(h, "SPIEN"));
+				Assert.Equal("Unprogrammed", FieldText(h, "RSTDISBL"));
+				SetField(h, "EESAVE", "Programmed");
 				Assert.Equal(0xD1, bFuseLock[1]);
-				SetField(h, "CKOUT", "Unprogrammed");
-				SetField(h, "CKDIV8", "Programmed");
+				SetField(h, "CKOUT", "Programmed");
+				SetField(h, "CKDIV8", "Unprogrammed");
 				Assert.Equal(0xA2, bFuseLock[0]);
 
 				SetField(h, "LB", "Further programming disabled");
