@@ -274,9 +274,8 @@ namespace AVRCH341A
         {
             try
             {
-                // OpenOrCreate does not truncate, so a shorter save over a longer file leaves the
-                // old trailing bytes in place.
-                using (ExBinaryWriter exbw = new ExBinaryWriter(File.Open(szFileName, FileMode.OpenOrCreate)))
+                // Create truncates an existing file, so no old trailing bytes stay after a shorter save.
+                using (ExBinaryWriter exbw = new ExBinaryWriter(File.Open(szFileName, FileMode.Create)))
                 {
                     avrdev.Save(exbw);
                 }

@@ -56,6 +56,11 @@ namespace AVRCH341A.Tests
 			{
 				AVRDevice Saved = h.Form.avrDevice;
 				h.Form.SavePart(szFile);
+				byte[] bSaved = File.ReadAllBytes(szFile);
+				// saving again over a longer file leaves none of its bytes behind
+				File.WriteAllBytes(szFile, Enumerable.Repeat((byte)0xEE, bSaved.Length * 2).ToArray());
+				h.Form.SavePart(szFile);
+				Assert.Equal(bSaved, File.ReadAllBytes(szFile));
 				h.Form.OpenPart(szFile);
 
 				AVRDevice Opened = h.Form.avrDevice;
