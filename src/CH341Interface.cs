@@ -237,12 +237,11 @@ namespace AVRCH341A
 				DataBuf[3] = mCH341A_EPP_IO_MAX;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
-				// The mask 0x1C keeps bits 2 to 4, so the 0x80 and 0x40 cases can never match.
-				// Only 0x10 or a default value of 0 results.
+				// The mask 0x1C keeps lock bits 3 to 1 (bits 4 to 2); the one programmed gives the mode.
 				switch (DataBuf[3] & 0x1C) {
 				case 0x10: bLockBits = 3; break;
-				case 0x80: bLockBits = 2; break;
-				case 0x40: bLockBits = 1; break;
+				case 0x08: bLockBits = 2; break;
+				case 0x04: bLockBits = 1; break;
 				default:   bLockBits = 0; break;
 				}
 				break;

@@ -122,6 +122,7 @@ int CH341SetDelaymS(unsigned int iIndex, unsigned int iDelay)
 static unsigned char bFlash[FLASH_SIZE], bEeprom[EEPROM_SIZE], bPage[FLASH_SIZE];
 static unsigned int uiPageWords = 0;
 static unsigned char bFuseLow = 0x62, bFuseHigh = 0xD9, bFuseExt = 0xFF, bLock = 0xFF, bCalibration = 0xA5;
+static unsigned char bLockAT89 = 0;	/* AT89 lock bits LB3..LB1 in bits 4..2, set when programmed */
 static int bStateReady = 0;
 
 static unsigned char bFrame[4];		/* bytes received in the current 4-byte frame */
@@ -158,6 +159,7 @@ static void EraseChip(void)
 	memset(bFlash, 0xFF, sizeof(bFlash));
 	memset(bEeprom, 0xFF, sizeof(bEeprom));
 	bLock = 0xFF;
+	bLockAT89 = 0;
 }
 
 /* Reply byte n of the frame, from the bytes already received */
@@ -171,6 +173,7 @@ static unsigned char ReplyByte(int n)
 		case 0xAC: return bFrame[1] == 0x53 ? 0x69 : 0x00;
 		case 0x28: return SignatureByte(bFrame[1]);
 		case 0x20: return bFlash[uiAddr];
+		case 0x24: return bLockAT89;
 		}
 		return 0x00;
 	}
@@ -198,6 +201,8 @@ static void ExecuteFrame(void)
 	if (IsAT89()) {
 		if (bFrame[0] == 0x40) bFlash[uiAddr] = bFrame[3];
 		if (bFrame[0] == 0xAC && bFrame[1] == 0x80) EraseChip();
+		/* write lock bits: mode B1B2 of 1 to 3 programs lock bit 1 to 3 */
+		if (bFrame[0] == 0xAC && (bFrame[1] & 0xE0) == 0xE0 && (bFrame[1] & 0x03)) bLockAT89 |= (unsigned char)(1 << ((bFrame[1] & 0x03) + 1));
 		return;
 	}
 	switch (bFrame[0]) {

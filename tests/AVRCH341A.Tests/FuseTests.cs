@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.IO;
 using Xunit;
 
 namespace AVRCH341A.Tests
@@ -84,6 +85,26 @@ namespace AVRCH341A.Tests
 				Assert.Contains("Fuses differ from the editor.", h.Log);
 				Assert.EndsWith("Failed.\n", h.Log);
 				h.Click("miChipErase");
+			}
+		}
+
+		[Fact]
+		public void At89LockModeIsWrittenAndReadBack()
+		{
+			using (Harness h = new Harness("at89", "20"))
+			{
+				h.Form.OpenPart(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "At89LockPart.xml"));
+				Assert.Equal(2, h.Form.avrDevice.ISPInterface.iFuseLockType);
+				byte[] bFuseLock = h.Form.avrDevice.DEFAULTS.FuseLock;
+				foreach (byte bMode in new byte[] { 1, 2, 3 })
+				{
+					h.Click("miChipErase");
+					bFuseLock[7] = bMode;
+					h.Click("miLockWrite");
+					bFuseLock[7] = 0;
+					h.Click("miLockRead");
+					Assert.Equal(bMode, bFuseLock[7]);
+				}
 			}
 		}
 
