@@ -232,9 +232,9 @@ namespace AVRCH341A
 			default: return false;
 			case 2:
 				DataBuf[0] = 0x24;       
-				DataBuf[1] = mCH341A_EPP_IO_MAX;        
-				DataBuf[2] = mCH341A_EPP_IO_MAX;        
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[1] = 0xFF;        
+				DataBuf[2] = 0xFF;        
+				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
 				// The mask 0x1C keeps lock bits 3 to 1 (bits 4 to 2); the one programmed gives the mode.
@@ -247,9 +247,9 @@ namespace AVRCH341A
 				break;
 			case 4:
 				DataBuf[0] = 0x58;       
-				DataBuf[1] = mCH341A_EPP_IO_MAX;        
-				DataBuf[2] = mCH341A_EPP_IO_MAX;        
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[1] = 0xFF;        
+				DataBuf[2] = 0xFF;        
+				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
 				// Example: reply 0xC0 gives (0xC0>>6)|(0xC0>>4) = 0x03|0x0C = 0x0F, which merges
@@ -264,7 +264,7 @@ namespace AVRCH341A
 				DataBuf[0] = 0x58;       
 				DataBuf[1] = 0x00;        
 				DataBuf[2] = 0x00;        
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
 				bLockBits = DataBuf[3];
@@ -282,9 +282,9 @@ namespace AVRCH341A
 			default: return false;
 			case 4:
 				DataBuf[0] = 0x58;       
-				DataBuf[1] = mCH341A_EPP_IO_MAX;        
-				DataBuf[2] = mCH341A_EPP_IO_MAX;        
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[1] = 0xFF;        
+				DataBuf[2] = 0xFF;        
+				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
 				bLockBits = DataBuf[3];
@@ -297,7 +297,7 @@ namespace AVRCH341A
 				DataBuf[0] = 0x50;       
 				DataBuf[1] = 0x00;        
 				DataBuf[2] = 0x00;        
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
 				bLockBits = DataBuf[3];
@@ -327,7 +327,7 @@ namespace AVRCH341A
 				DataBuf[0] = 0x58;       
 				DataBuf[1] = 0x08;        
 				DataBuf[2] = 0x00;        
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
 				bLockBits = DataBuf[3];
@@ -355,7 +355,7 @@ namespace AVRCH341A
 				DataBuf[0] = 0x50;       
 				DataBuf[1] = 0x08;        
 				DataBuf[2] = 0x00;        
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
 				bLockBits = DataBuf[3];
@@ -388,7 +388,7 @@ namespace AVRCH341A
 				DataBuf[0] = 0x38;       
 				DataBuf[1] = 0x00;        
 				DataBuf[2] = 0x00;        
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
 				bLockBits = DataBuf[3];
@@ -408,8 +408,8 @@ namespace AVRCH341A
 				// For mode 4, every bit outside the caller's fuse bits is forced to 1 by ORing in
 				// 0x5F before sending.
 				DataBuf[1] = (byte)(bFuseBitsWithApplyedMask | 0x5F);
-				DataBuf[2] = mCH341A_EPP_IO_MAX;
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[2] = 0xFF;
+				DataBuf[3] = 0xFF;
 				break;
 			case 5:
 			case 7:
@@ -422,8 +422,8 @@ namespace AVRCH341A
 			case 6:
 				DataBuf[0] = 0xAC;
 				DataBuf[1] = (byte)(bFuseBitsWithApplyedMask);
-				DataBuf[2] = mCH341A_EPP_IO_MAX;
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[2] = 0xFF;
+				DataBuf[3] = 0xFF;
 				break;
 			case 8:
 				DataBuf[0] = 0xAC;
@@ -505,22 +505,22 @@ namespace AVRCH341A
 				// The OR masks per mode set every unused bit to 1, so the caller only needs to
 				// give the bits that matter for that family.
 				DataBuf[1] = (byte)(bLockBitsWithApplyedMask | 0xE0);
-				DataBuf[2] = mCH341A_EPP_IO_MAX;
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[2] = 0xFF;
+				DataBuf[3] = 0xFF;
 				break;
 			case 3:
 			case 6:
 				DataBuf[0] = 0xAC;
 				DataBuf[1] = (byte)(bLockBitsWithApplyedMask | 0xF9);
-				DataBuf[2] = mCH341A_EPP_IO_MAX;
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[2] = 0xFF;
+				DataBuf[3] = 0xFF;
 				break;
 			case 5:
 			case 8:
 			case 9:
 				DataBuf[0] = 0xAC;
 				DataBuf[1] = 0xE0;
-				DataBuf[2] = mCH341A_EPP_IO_MAX;
+				DataBuf[2] = 0xFF;
 				DataBuf[3] = (byte)(bLockBitsWithApplyedMask | 0xC0);
 				break;
 			case 7:
@@ -612,7 +612,7 @@ namespace AVRCH341A
 				DataBuf[0] = 0xF0;
 				DataBuf[1] = 0;
 				DataBuf[2] = 0;
-				DataBuf[2] = mCH341A_EPP_IO_MAX;
+				DataBuf[2] = 0xFF;
 				
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
 				
@@ -638,7 +638,7 @@ namespace AVRCH341A
 			// the transfer succeeded.
 			DataBuf[0] = 0xAC;
 			DataBuf[1] = 0x80;
-			DataBuf[2] = mCH341A_EPP_IO_MAX;
+			DataBuf[2] = 0xFF;
 				
 			bSuc = MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false);
 			if (bSuc) return WaitProgramReady(iDelay);
@@ -652,7 +652,7 @@ namespace AVRCH341A
 			
 			DataBuf[0] = 0xAC;
 			DataBuf[1] = 0x53;
-			DataBuf[2] = mCH341A_EPP_IO_MAX;
+			DataBuf[2] = 0xFF;
 		
 			if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return -1;   // ERROR
 			// Returns 0 when the chip does not echo 0x53, -1 when the transfer fails, and 1 when
@@ -693,8 +693,8 @@ namespace AVRCH341A
 				DataBuf = new byte[8];
 				DataBuf[0] = 0xAC;
 				DataBuf[1] = 0x53;
-				DataBuf[2] = mCH341A_EPP_IO_MAX;
-				DataBuf[3] = mCH341A_EPP_IO_MAX;
+				DataBuf[2] = 0xFF;
+				DataBuf[3] = 0xFF;
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, bSPIBit)) {ReportProcessState(false); return false; }
 				// AVR parts echo the second command byte (0x53) in byte 2 when they are in sync.
 				if (DataBuf[2] == 0x53 || iModePos != 0) {
@@ -855,7 +855,7 @@ namespace AVRCH341A
 		
 			iLength[0] = 0; 
 			DataBuff[iLength[0]++] = mCH341A_CMD_UIO_STREAM;
-			DataBuff[iLength[0]++] = mCH341_ENDP_INTER_UP;                                          	// ENDP_INTER_UP;
+			DataBuff[iLength[0]++] = 0x81;
 			DataBuff[iLength[0]++] = mCH341A_CMD_UIO_STM_END; 
 			bSuc = CH341WriteData(index, DataBuff,  iLength);
 			System.Threading.Thread.Sleep(iStabDelay);
@@ -905,7 +905,7 @@ namespace AVRCH341A
 		
 			iLength[0] = 0;                     
 			DataBuff[iLength[0]++] = mCH341A_CMD_UIO_STREAM;
-			DataBuff[iLength[0]++] = mCH341_ENDP_DATA_UP;
+			DataBuff[iLength[0]++] = 0x82;
 			DataBuff[iLength[0]++] = mCH341A_CMD_UIO_STM_END; 
 			bSuc = CH341WriteData( index, DataBuff,  iLength ); 
 			System.Threading.Thread.Sleep( 20 );
@@ -1124,9 +1124,9 @@ namespace AVRCH341A
 		    uint i, k, s;
 			byte Bt1 = 0; 
 			
-			// Scratch size is mStateBitPEMP (0x200 = 512 bytes). Each output byte uses two 32-byte
-			// packets, so OutLen must stay at most 8 or s runs past the end.
-			byte[] DataTmp = new byte[ mStateBitPEMP ];
+			// Scratch size is 0x200 (512 bytes). Each output byte uses two 32-byte packets, so
+			// OutLen must stay at most 8 or s runs past the end.
+			byte[] DataTmp = new byte[ 0x200 ];
 			byte[] DataIn = new byte[DataBuf.Length];
 
 			if (!SpiBit) {
