@@ -930,7 +930,7 @@ namespace AVRCH341A
 			byte bTmp = (byte)( BitVal ? 0x20 : 0x00 );
 
 			// In AT89 mode bit 0x01 is held high, and an extra clock-low step is sent before the
-			// first bit of a packet (k == 1, right after the 0xAB opener) and before the last bit.
+			// first bit of a packet (k == 1, right after the UIO stream opener) and before the last bit.
 			if ( iModePos != 0 ) {
 				bTmp |= 0x01;                                         // set latch for AT89	
 				if (endwch) bTmp |= 0x02;                             // for last bit send CMD
@@ -1133,7 +1133,7 @@ namespace AVRCH341A
 				s = 0; j = 0;
 				for ( i = 0; i != OutLen; i++ ) {
 					int CmdVal = DataBuf[j++];
-		      		DataTmp[s++] = 0xAB;
+		      		DataTmp[s++] = mCH341A_CMD_UIO_STREAM;
             
 					// CmdVal is an int, so shifting it left keeps higher bits. Only bit 0x80 is
 					// tested, so the next nibble lines up correctly after four shifts.
@@ -1142,14 +1142,14 @@ namespace AVRCH341A
 						CmdVal <<= 1;
 		    		}
 					
-		            // 0x20 is mCH341A_CMD_UIO_STM_END, which closes this packet's UIO stream.
-		            DataTmp[s++] = 0x20;
+		            // Closes this packet's UIO stream.
+		            DataTmp[s++] = mCH341A_CMD_UIO_STM_END;
 		            // Round s up to the next multiple of mCH341_PACKET_LENGTH (32); e.g. s = 45
 		            // becomes 64. This relies on the packet length being a power of two.
 		            s += (mCH341_PACKET_LENGTH - 1);
 		            s = (uint)(s & (~(mCH341_PACKET_LENGTH - 1)));
 		  
-		            DataTmp[s++] = 0xAB;
+		            DataTmp[s++] = mCH341A_CMD_UIO_STREAM;
 		  
 		            for ( k = 0; k != 4; k++ ) {
 		    			// k==3 marks the final bit of the byte, so in AT89 mode the closing strobe
@@ -1158,7 +1158,7 @@ namespace AVRCH341A
 		    			CmdVal <<= 1;
 		    		}
 		            
-		            DataTmp[s++] = 0x20;
+		            DataTmp[s++] = mCH341A_CMD_UIO_STM_END;
 
 		            s += (mCH341_PACKET_LENGTH - 1);
 		            s = (uint)(s & (~(mCH341_PACKET_LENGTH - 1)));
