@@ -421,7 +421,7 @@ namespace AVRCH341A
 				break;
 			case 6:
 				DataBuf[0] = 0xAC;
-				DataBuf[1] = (byte)(bFuseBitsWithApplyedMask);
+				DataBuf[1] = bFuseBitsWithApplyedMask;
 				DataBuf[2] = 0xFF;
 				DataBuf[3] = 0xFF;
 				break;
@@ -824,10 +824,6 @@ namespace AVRCH341A
 			byte[] DataBuf = new byte[ 32 ];
 			uint[] iLength = new uint[ 1 ];
 			
-			// iLength[0] already starts at 0 for a new array, so the result does not depend on the
-			// text box.
-			if (_textbox != null) iLength[0] = 0;
-
 			DataBuf[ iLength[0]++ ] = mCH341A_CMD_UIO_STREAM; 
 			DataBuf[ iLength[0]++ ] = mCH341A_CMD_UIO_STM_OUT;
 			DataBuf[ iLength[0]++ ] = 0x69;

@@ -18,7 +18,7 @@ namespace AVRCH341A
         {
             // Reads the ushort prefix written by ExBinaryWriter.Write(string), so strings longer
             // than 65535 characters cannot round-trip.
-            var length = System.Convert.ToUInt16(ReadUInt16());
+            var length = ReadUInt16();
             return Encoding.ASCII.GetString(ReadBytes(length), 0, length);
         }
 

@@ -296,12 +296,10 @@ namespace AVRCH341A
 		
 		public static byte[] LoadBytesArray(ExBinaryReader br)
 		{
-			byte[] Result = null;
-			
 			int numbytes = br.ReadUInt16();
 
 			// Zero length yields null, not an empty array, so a saved empty array reloads as null.
-			return ( numbytes > 0) ?  br.ReadBytes(numbytes) : Result;
+			return ( numbytes > 0) ?  br.ReadBytes(numbytes) : null;
 		}
 		
 		public static List<byte> LoadBytesList(ExBinaryReader br)

@@ -36,7 +36,7 @@ namespace AVRCH341A
             }
             set
             {
-                base["FlashFilePathLoad"] = value; ;
+                base["FlashFilePathLoad"] = value;
             }
         }
 
@@ -94,7 +94,7 @@ namespace AVRCH341A
             }
             set
             {
-                base["FlashFilePathSave"] = value; ;
+                base["FlashFilePathSave"] = value;
             }
         }
 
