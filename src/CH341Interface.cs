@@ -274,7 +274,7 @@ namespace AVRCH341A
 			return true;
 		}
 		
-		public bool ReadFuseLow(ref byte bLockBits, int iMode)
+		public bool ReadFuseLow(ref byte bFuseBits, int iMode)
 		{
 			byte[] DataBuf = new byte[4];
 			
@@ -287,7 +287,7 @@ namespace AVRCH341A
 				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
-				bLockBits = DataBuf[3];
+				bFuseBits = DataBuf[3];
 				break;
 			case 5:
 			case 6:
@@ -300,14 +300,14 @@ namespace AVRCH341A
 				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
-				bLockBits = DataBuf[3];
+				bFuseBits = DataBuf[3];
 				break;
 			}
 			
 			return true;
 		}
 		
-		public bool ReadFuseHigh(ref byte bLockBits, int iMode)
+		public bool ReadFuseHigh(ref byte bFuseBits, int iMode)
 		{
 			byte[] DataBuf = new byte[4];
 			
@@ -330,14 +330,14 @@ namespace AVRCH341A
 				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
-				bLockBits = DataBuf[3];
+				bFuseBits = DataBuf[3];
 				break;
 			}
 			
 			return true;
 		}
 		
-		public bool ReadFuseExtended(ref byte bLockBits, int iMode)
+		public bool ReadFuseExtended(ref byte bFuseBits, int iMode)
 		{
 			byte[] DataBuf = new byte[4];
 			
@@ -358,7 +358,7 @@ namespace AVRCH341A
 				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
-				bLockBits = DataBuf[3];
+				bFuseBits = DataBuf[3];
 				break;
 			case 8:
 			case 9:
@@ -368,7 +368,7 @@ namespace AVRCH341A
 			return true;
 		}
 		
-		public bool ReadCalibration(ref byte bLockBits, int iMode)
+		public bool ReadCalibration(ref byte bCalibration, int iMode)
 		{
 			byte[] DataBuf = new byte[4];
 			
@@ -391,7 +391,7 @@ namespace AVRCH341A
 				DataBuf[3] = 0xFF;
 	        
 				if (!MegaSpiOutInData(DevConnectedNum, 4, DataBuf, false)) return false;
-				bLockBits = DataBuf[3];
+				bCalibration = DataBuf[3];
 				break;
 			}
 			
@@ -921,7 +921,7 @@ namespace AVRCH341A
 		}
 
 		// Process single state of Output BIT for Programming Algorithm
-		private void ProcessOneBit( bool BitVal, byte[] DataBuf, ref uint k, bool endwch = false)
+		private void ProcessOneBit( bool BitVal, byte[] DataBuf, ref uint k, bool bLastBit = false)
 		{
 			byte bTmp = (byte)( BitVal ? 0x20 : 0x00 );
 
@@ -929,8 +929,8 @@ namespace AVRCH341A
 			// first bit of a packet (k == 1, right after the UIO stream opener) and before the last bit.
 			if ( iModePos != 0 ) {
 				bTmp |= 0x01;                                         // set latch for AT89	
-				if (endwch) bTmp |= 0x02;                             // for last bit send CMD
-				if (k == 1 || endwch) {
+				if (bLastBit) bTmp |= 0x02;                           // for last bit send CMD
+				if (k == 1 || bLastBit) {
 					DataBuf[k++] = (byte)( mCH341A_CMD_UIO_STM_OUT | bTmp );          // set clock down
 		  			DataBuf[k++] = (byte)( mCH341A_CMD_UIO_STM_US | DELAY_US );      // wait
 				}
